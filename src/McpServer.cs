@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,9 +35,12 @@ namespace Talvivio.Mcp.Server {
     public static class McpToolResult {
         /// <summary>El CallToolResult de un fallo: el detalle como texto JSON, con isError.</summary>
         public static JsonNode ErrorJson(JsonObject detalle) {
-            JsonObject bloque = new JsonObject { ["type"] = "text", ["text"] = detalle.ToJsonString() };
+            // Sin escapar comillas ni apóstrofos: ese texto lo lee un modelo.
+            JsonObject bloque = new JsonObject { ["type"] = "text", ["text"] = detalle.ToJsonString(_legible) };
             return new JsonObject { ["content"] = new JsonArray(bloque), ["isError"] = true };
         }
+
+        private static readonly JsonSerializerOptions _legible = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     }
 
     /// <summary>
