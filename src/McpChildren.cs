@@ -97,9 +97,9 @@ namespace Talvivio.Mcp.Server {
                     _opciones.Note("mcp " + hijo.Alias + ": '" + rechazo.Tool + "' not published (" + rechazo.Reason + "): " + rechazo.Detail);
                 }
             }
-            _vigia = new Thread(Vigilar);
-            _vigia.IsBackground = true;
-            _vigia.Start();
+            Thread vigia = new Thread(Vigilar);
+            vigia.IsBackground = true;
+            vigia.Start();
             return publicadas;
         }
 
@@ -198,7 +198,6 @@ namespace Talvivio.Mcp.Server {
         private McpChildOptions _opciones;
         private McpChildTools _herramientas;
         private ManualResetEventSlim _parar;
-        private Thread _vigia;
     }
 
     /// <summary>El nombre con el que se publica la tool de un hijo: ALIAS__tool.</summary>
