@@ -456,18 +456,13 @@ namespace Talvivio.Mcp.Server {
                     "there was already a tool called '" + publicado + "': the earlier one stays"));
                 return false;
             }
-            // The lambda captures fixed copies of the child, the remote name and the server. Every
-            // forwarded call goes to the remote name, not to the published one.
-            McpChild esteHijo = hijo;
-            string esteNombre = nombre;
-            McpChildTools este = this;
-            McpServer elServidor = servidor;
+            // Every forwarded call goes to the remote name, not to the published one.
             McpTool tool = new McpTool(
                 publicado,
                 McpChildBridge.Text(remota, "description"),
                 McpChildBridge.Schema(remota),
                 McpChildBridge.Annotations(remota),
-                (args, ct) => este.ForwardAsync(esteHijo, esteNombre, args, ct, elServidor));
+                (args, ct) => ForwardAsync(hijo, nombre, args, ct, servidor));
             if (_opciones.PublishHook != null) {
                 McpTool filtrada;
                 try {
