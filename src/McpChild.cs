@@ -819,7 +819,7 @@ namespace Talvivio.Mcp.Server {
                 if (llamada.Answered) {
                     return false;
                 }
-                return llamada.RpcCode == -32000;
+                return llamada.RpcCode == McpSession.SIN_RESPUESTA;
             }
             // Any non-RPC failure except a bad tool name is treated as a crash and leads to a
             // relaunch. A bad tool name would fail the same way on a new process.
@@ -835,7 +835,7 @@ namespace Talvivio.Mcp.Server {
             // call_timeout rather than a child error, and it is never retried.
             return llamada != null
                 && llamada.Reason == "rpc_error"
-                && llamada.RpcCode == -32001
+                && llamada.RpcCode == McpSession.FUERA_DE_PLAZO
                 && !llamada.Answered;
         }
 

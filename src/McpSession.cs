@@ -17,8 +17,8 @@ namespace Talvivio.Mcp {
 
         // Los dos "sin respuesta": que el otro lado se cayó o dejó de hablar,
         // y que se agotó el plazo propio. McpChildTools los distingue por el código.
-        private const int SIN_RESPUESTA = -32000;
-        private const int FUERA_DE_PLAZO = -32001;
+        internal const int SIN_RESPUESTA = -32000;
+        internal const int FUERA_DE_PLAZO = -32001;
 
         public McpSession(TextReader entrada, TextWriter salida) {
             _entrada = entrada;
