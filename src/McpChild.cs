@@ -185,7 +185,7 @@ namespace Talvivio.Mcp.Server {
         /// </summary>
         public int WatchIntervalMs { get; set; }
 
-        public System.Action<string> Log { get; set; }
+        public Action<string> Log { get; set; }
 
         /// <summary>
         /// Se llama con cada tool antes de publicarla: devolverla la publica,
